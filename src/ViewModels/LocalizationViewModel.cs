@@ -13,10 +13,11 @@ namespace QUAVOTEC.ViewModels
     /// </summary>
     public class LocalizationViewModel : ViewModelBase
     {
-        public static LocalizationViewModel Instance { get; } = new LocalizationViewModel();
-
+        // Before Instance, whose constructor reads it: static fields start in the order written.
         private static readonly string LanguageFile = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QUAVOTEC", "language.txt");
+
+        public static LocalizationViewModel Instance { get; } = new LocalizationViewModel();
 
         private readonly ResourceManager _strings = new ResourceManager("QUAVOTEC.Resources.Strings", typeof(LocalizationViewModel).Assembly);
         private readonly string _language;

@@ -65,11 +65,12 @@ namespace QUAVOTEC.Tests
         }
 
         [Fact]
-        public void UnknownKeyIsNull()
+        public void IndexerReadsTheCurrentTable_NullForAnUnknownKey()
         {
             // SaveDataToFile falls back to "Error" on null.
             Assert.Null(LocalizationViewModel.Instance["no_such_key"]);
-            Assert.Equal(Tables[0].GetString("app_title"), LocalizationViewModel.Instance["app_title"]);
+            var current = Tables[LocalizationViewModel.Instance.GetLanguage() == "en-US" ? 1 : 0];
+            Assert.Equal(current.GetString("app_title"), LocalizationViewModel.Instance["app_title"]);
         }
     }
 }
