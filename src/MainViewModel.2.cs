@@ -98,11 +98,11 @@ namespace QUAVOTEC.ViewModels
             {
                 if (_currentPage != value)
                 {
-                    // Only digits are allowed. When non-digits are stripped, the filtered text is
-                    // stored and shown without changing page; the page is loaded only when the
-                    // value is already all digits and lies within 1..ceil(HistoryLen / 20).
+                    // Only digits are allowed. When non-digits are stripped to nothing, the empty
+                    // text is stored and shown without changing page; other digits load the page
+                    // when it lies within 1..ceil(HistoryLen / 20), or is page 1 of no records.
                     string filtered = new string(value?.Where(char.IsDigit).ToArray() ?? Array.Empty<char>());
-                    if (value != filtered)
+                    if (value != filtered && filtered.Length == 0)
                     {
                         _currentPage = filtered;
                         OnPropertyChanged(nameof(CurrentPage));
@@ -114,7 +114,7 @@ namespace QUAVOTEC.ViewModels
                             return;
                         }
                         // Example: 41 records give ceil(41 / 20) = 3 pages.
-                        if (int.Parse(filtered) <= 0 || int.Parse(filtered) > (int)Math.Ceiling((HistoryLen / 20f)))
+                        if (int.Parse(filtered) <= 0 || int.Parse(filtered) > Math.Max(1, (int)Math.Ceiling((HistoryLen / 20f))))
                         {
                             return;
                         }
@@ -194,12 +194,14 @@ namespace QUAVOTEC.ViewModels
         public ICommand ScrollCommand => new RelayCommand((parameter) =>
         {
             string direction = parameter as string;
+            // An empty page box counts as page 0, so "1" then goes to page 1.
+            int.TryParse(CurrentPage, out int page);
             switch (direction)
             {
                 case "0":
                     // Direction "0" is the previous page and "1" the next. Moves past the first or
                     // last page are ignored.
-                    int n = int.Parse(CurrentPage) - 1;
+                    int n = page - 1;
                     if (n <= 0)
                     {
                         return;
@@ -207,7 +209,7 @@ namespace QUAVOTEC.ViewModels
                     CurrentPage = n.ToString();
                     break;
                 case "1":
-                    int l = int.Parse(CurrentPage) + 1;
+                    int l = page + 1;
                     if (l > (int)Math.Ceiling((HistoryLen / 20f)))
                     {
                         return;
@@ -336,11 +338,11 @@ namespace QUAVOTEC.ViewModels
                     _isReceive = false;
                     return;
                 }
-                // _isReceive is cleared after each send. A reply sets it back to true before the
-                // next tick; if it is still false then, the branches above treat the request as
-                // timed out.
-                SendDataToSerial(_dataToSend, typeD);
+                // _isReceive is cleared before each send, so a quick reply is not overwritten. A
+                // reply sets it back to true before the next tick; if it is still false then, the
+                // branches above treat the request as timed out.
                 _isReceive = false;
+                SendDataToSerial(_dataToSend, typeD);
             }
             else
             {
@@ -983,7 +985,16 @@ namespace QUAVOTEC.ViewModels
             {
                 string filePath = saveDialog.FileName;
                 string csvContent =BuildCsvContent();
-                File.WriteAllText(filePath, csvContent, Encoding.UTF8);
+                try
+                {
+                    File.WriteAllText(filePath, csvContent, Encoding.UTF8);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    // A file open in another program, or a folder without write rights.
+                    MessageBox.Show(ex.Message, Localization["error"] ?? "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 // 保存成功后弹窗提示
                 MessageBoxResult selected = MessageBox.Show(string.Format(Localization["save_url"], saveDialog.FileName),
                     Localization["saved_successfully"], MessageBoxButton.YesNo, MessageBoxImage.Information);
@@ -1018,8 +1029,8 @@ namespace QUAVOTEC.ViewModels
         { 
             // 构建CSV内容
             var csvBuilder = new StringBuilder();
-            // Each row also appends Gear, so a row has one more field than the header.
-            csvBuilder.AppendLine("NO., R, ρ, ρLenght, Rc, Rp, I, V");
+            // The last header field is Gear's, left empty as in the .xlsx export.
+            csvBuilder.AppendLine("NO., R, ρ, ρLenght, Rc, Rp, I, V,");
             foreach (var data in TabelDataContent)
             {
                 csvBuilder.AppendLine($"{data.No},{data.R},{data.Sr},{data.Distance},{data.Rc},{data.Rp},{data.I},{data.V},{data.Gear}");

@@ -129,7 +129,8 @@ namespace QUAVOTEC.ViewModels
                     var processedValue = new string(value?.Where(char.IsDigit).ToArray()) ?? string.Empty;
 
                     // 允许空字符串
-                    if (value != processedValue)
+                    // Filtered digits go on to the range check and page load below.
+                    if (value != processedValue && processedValue.Length == 0)
                     {
                         _currentPage = processedValue;
                         OnPropertyChanged(nameof(CurrentPage));
@@ -140,10 +141,11 @@ namespace QUAVOTEC.ViewModels
                     if (string.IsNullOrEmpty(processedValue))  // 明确处理空值
                         return;
 
-                    // Pages run from 1 to ceil(HistoryLen / 20), so 45 records give pages 1 to 3.
-                    // Input out of range is dropped and the old page stays.
+                    // Pages run from 1 to ceil(HistoryLen / 20), so 45 records give pages 1 to 3, and
+                    // with no records page 1 is the empty table. Input out of range is dropped and
+                    // the old page stays.
                     if (int.Parse(processedValue) <= 0 ||
-                        int.Parse(processedValue) > Math.Ceiling((float)HistoryLen / 20))
+                        int.Parse(processedValue) > Math.Max(1, Math.Ceiling((float)HistoryLen / 20)))
                         return;
 
                     _currentPage = processedValue;
@@ -210,18 +212,20 @@ namespace QUAVOTEC.ViewModels
         public ICommand ScrollCommand => new RelayCommand((parameter) =>
         {
             string param = parameter as string;
+            // An empty page box counts as page 0, so "1" then goes to page 1.
+            int.TryParse(CurrentPage, out int page);
             if (param == "0")
             {
                 // "0" steps back and "1" forward. Both stay within the page range that CurrentPage
                 // also enforces.
-                int curr = int.Parse(CurrentPage) - 1;
+                int curr = page - 1;
                 if (curr <= 0)
                     return;
                 CurrentPage = curr.ToString();
             }
             else if (param == "1")
             {
-                int curr = int.Parse(CurrentPage) + 1;
+                int curr = page + 1;
                 if (curr > Math.Ceiling((float)HistoryLen / 20))
                     return;
                 CurrentPage = curr.ToString();
@@ -348,11 +352,12 @@ namespace QUAVOTEC.ViewModels
                     }
                 }
 
+                // Cleared before every send, so a quick reply is not overwritten. Only a matching
+                // reply in OnDataReceived sets it again, so if it is still false at the next tick
+                // the reply is taken as missing.
+                _isReceive = false;
                 // 发送数据
                 SendDataToSerial(_dataToSend, typeD);
-                // Cleared after every send. Only a matching reply in OnDataReceived sets it again,
-                // so if it is still false at the next tick the reply is taken as missing.
-                _isReceive = false;
                 return;
             }
             // 设备断开连接，此时再写入串口屏蔽后会导致后续数据无法更新到前台，考虑另外一种方法：使用临时端口进行发送数据测试是否能接收到数据。
