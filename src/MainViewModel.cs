@@ -434,6 +434,8 @@ namespace QUAVOTEC.ViewModels
         // 同步语言切换到串口
         private void ApplyLanguage(string langCode)
         {
+            // The timer stays stopped: ChangeLanguage starts the program again in the new language
+            // and ends this instance, and the new instance opens the port by itself.
             _timer.Change(-1, -1);      // 超时时间为无限大，只有在用户操作时才发名令
             _serialPortService.Disconnect();  // 切换语言需要跳出端口配置窗口，此时断开端口连接，切换语言后继续连接端口
             Localization.ChangeLanguage(langCode);
