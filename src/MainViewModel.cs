@@ -181,7 +181,7 @@ namespace QUAVOTEC.ViewModels
                 // Stopping the timer first keeps a tick from sending or timing out while the
                 // request is replaced. With the flag cleared, a reply that is still missing at the
                 // restart one second later counts as a timeout.
-                _timer.Change(-1, -1);
+                _timer.Change(Timeout.Infinite, Timeout.Infinite);
                 _isReceive = false;  // 同步清理标志
                                      // 修改灵敏度时，下位机回应数据包没有指示数据类型，因此无法确认是灵敏度包
                 if (typeD == "3200")
@@ -387,7 +387,7 @@ namespace QUAVOTEC.ViewModels
                 {
                     // Polling stops while the user chooses. ShowSimpleDialog restarts it only when
                     // a port is confirmed.
-                    _timer.Change(-1, -1);      // 超时时间为无限大，只有在用户操作时才发名令
+                    _timer.Change(Timeout.Infinite, Timeout.Infinite);      // 超时时间为无限大，只有在用户操作时才发名令
                     // This runs on the timer thread, and Invoke blocks it until the dialog closes.
                     System.Windows.Application.Current?.Dispatcher.Invoke(() =>
                     {
@@ -436,7 +436,7 @@ namespace QUAVOTEC.ViewModels
         {
             // The timer stays stopped: ChangeLanguage starts the program again in the new language
             // and ends this instance, and the new instance opens the port by itself.
-            _timer.Change(-1, -1);      // 超时时间为无限大，只有在用户操作时才发名令
+            _timer.Change(Timeout.Infinite, Timeout.Infinite);      // 超时时间为无限大，只有在用户操作时才发名令
             _serialPortService.Disconnect();  // 切换语言需要跳出端口配置窗口，此时断开端口连接，切换语言后继续连接端口
             Localization.ChangeLanguage(langCode);
         }
@@ -500,7 +500,7 @@ namespace QUAVOTEC.ViewModels
                                     // 0 live readings are polled.
                                     if (!IsHandShake)
                                     {
-                                        _timer.Change(-1, -1);
+                                        _timer.Change(Timeout.Infinite, Timeout.Infinite);
                                         StatusMessage = Localization["hand_success"];
                                         // 此时自动去请求上行数据，时间变长是因为有粘包的情况
                                         if (TabSelectIndex == 1)
@@ -654,7 +654,7 @@ namespace QUAVOTEC.ViewModels
                                     // Stopping the timer keeps a tick from sending while the
                                     // request is swapped. Index 1 is requested at once, and the
                                     // restart a second later is the timeout for the reply.
-                                    _timer.Change(-1, -1);
+                                    _timer.Change(Timeout.Infinite, Timeout.Infinite);
                                     _isReceive = false;
                                     _dataToSend = new byte[8] { 1, 3, 0, 4, 0, 1, 0, 0 };
                                     SendDataToSerial(_dataToSend, typeD);
@@ -689,7 +689,7 @@ namespace QUAVOTEC.ViewModels
                                     // 判断是分界面的数据包并未联机成功
                                     if (!IsHandShake)
                                     {
-                                        _timer.Change(-1, -1);
+                                        _timer.Change(Timeout.Infinite, Timeout.Infinite);
                                         StatusMessage = Localization["hand_success"];
                                         // 此时自动去请求上行数据，时间变长是因为有粘包的情况
                                         if (TabSelectIndex == 1)
@@ -911,7 +911,7 @@ namespace QUAVOTEC.ViewModels
             {
                 if (index == 0)     // 灵敏度调节界面
                 {
-                    _timer.Change(-1, -1);
+                    _timer.Change(Timeout.Infinite, Timeout.Infinite);
                     // Setting the flag makes the first tick send the new request instead of taking
                     // the timeout branch.
                     _isReceive = true;
@@ -927,7 +927,7 @@ namespace QUAVOTEC.ViewModels
                 }
                 else if (index == 1)
                 {
-                    _timer.Change(-1, -1);
+                    _timer.Change(Timeout.Infinite, Timeout.Infinite);
                     _isReceive = true;
                     if (typeD == "3200")
                     {
@@ -1004,7 +1004,7 @@ namespace QUAVOTEC.ViewModels
         public void Dispose()
         {
             // Stop the timer before disposing it so no further tick starts.
-            _timer?.Change(-1, -1);
+            _timer?.Change(Timeout.Infinite, Timeout.Infinite);
             _timer?.Dispose();
             _timer = null;
             _dataToSend = null;
