@@ -517,8 +517,8 @@ namespace QUAVOTEC.ViewModels
                                     // Example: bytes 0x04 0xD2 with dots = 2 give 1234 / 10^2 =
                                     // 12.34.
                                     ushort value = (ushort)((data[3] << 8) | data[4]);
-                                    int dots = (byte)(data[5] & 0x0f);
-                                    int type = (byte)(data[5] >> 4 & 0x0f);
+                                    int dots = data[5] & 0x0f;
+                                    int type = data[5] >> 4 & 0x0f;
 
                                     // The unit index must be 1-10 so it can index units[]. Index 0
                                     // is the empty unit and is rejected.
@@ -617,13 +617,13 @@ namespace QUAVOTEC.ViewModels
                                         StatusMessage = Localization["receive_normal"];
                                         TestData = new TestDataModel
                                         {
-                                            Unit = (units[type]),
+                                            Unit = units[type],
                                             Dots = dots,
                                             Value = value == 10000 ? double.MaxValue : value / Math.Pow(10, dots),
                                             Rc = (Rc == 10000 ? double.MaxValue : Rc / Math.Pow(10, 2)),
                                             Rp = (Rp == 10000 ? double.MaxValue : Rp / Math.Pow(10, 2)),
                                             Distance = distances / 10f,
-                                            Options = new ObservableCollection<string>(options.ToArray()),
+                                            Options = new ObservableCollection<string>(options),
                                             Type = type
                                         };
                                        
@@ -639,7 +639,7 @@ namespace QUAVOTEC.ViewModels
                                     // The record count is a 16-bit big-endian value in bytes 3-4.
                                     // Example: 0x00 0x2A gives 42 records, which makes 3 pages of
                                     // 20.
-                                    HistoryLen = (ushort)((data[3] << 8) | data[4]);
+                                    HistoryLen = (data[3] << 8) | data[4];
                                     StatusMessage = string.Format(Localization["total_num"], HistoryLen);
                                     TabelDataContent.Clear();
                                     TabelData.Clear();
@@ -713,7 +713,7 @@ namespace QUAVOTEC.ViewModels
                                     double distance = ParseValue(parts[4]);
                                     TestData = new TestDataModel
                                     {
-                                        Unit = (units[type]),
+                                        Unit = units[type],
                                         Dots = -1,
                                         Value = value,
                                         Rc = Rc,

@@ -513,7 +513,7 @@ namespace QUAVOTEC.ViewModels
                                         else if (TabSelectIndex == 0)
                                         {
                                             // 灵敏度通刷新，根据数据包判断是否是下位机确认
-                                            _dataToSend = new byte[8] { 1, 3, 0, 2, 0, (byte)10, 0, 0 };
+                                            _dataToSend = new byte[8] { 1, 3, 0, 2, 0, 10, 0, 0 };
                                             _timer.Change(0, 1000);
                                         }
                                     }
@@ -632,7 +632,7 @@ namespace QUAVOTEC.ViewModels
                                         Rc = rc == 10000 ? double.MaxValue : (rc / Math.Pow(10, 2)),
                                         Rp = rp == 10000 ? double.MaxValue : (rp / Math.Pow(10, 2)),
                                         Distance = distance / 10.0f,
-                                        Options = new ObservableCollection<string>(options.ToArray()),        // 异常类型
+                                        Options = new ObservableCollection<string>(options),        // 异常类型
                                         Type = unit,    // 测量类型
                                     };
                                 }
@@ -643,7 +643,7 @@ namespace QUAVOTEC.ViewModels
                                     return;
                                 _isReceive = true;
                                 // The count is two big-endian bytes, so it can be at most 65535.
-                                HistoryLen = (UInt16)((data[3] << 8) | data[4]);
+                                HistoryLen = (data[3] << 8) | data[4];
                                 StatusMessage = string.Format(Localization["total_num"], HistoryLen);
                                 TabelDataContent.Clear();
                                 TabelData.Clear();
@@ -900,9 +900,7 @@ namespace QUAVOTEC.ViewModels
         {
             // The error key is looked up in the current language, and its arguments fill the
             // placeholders.
-            string s = Localization[obj.Key];
-            object[] args = obj.Args;
-            StatusMessage = (string.Format(s, args));
+            StatusMessage = string.Format(Localization[obj.Key], obj.Args);
         }
         // 界面切换回调函数
         private void OnSelectedTabChanged(int index)
@@ -917,7 +915,7 @@ namespace QUAVOTEC.ViewModels
                     _isReceive = true;
                     if (typeD == "3200")
                     {
-                        _dataToSend = new byte[8] { 1, 3, 0, 2, 0, (byte)10, 0, 0 };
+                        _dataToSend = new byte[8] { 1, 3, 0, 2, 0, 10, 0, 0 };
                     }
                     else if (typeD == "2300")
                     {
