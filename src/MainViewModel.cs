@@ -382,8 +382,8 @@ namespace QUAVOTEC.ViewModels
             }
             else if (comDevices.Length > 1)
             {
-                var connFlag = _serialPortService.GetPortName();
-                if (connFlag == "")
+                var portName = _serialPortService.GetPortName();
+                if (portName == "")
                 {
                     // Polling stops while the user chooses. ShowSimpleDialog restarts it only when
                     // a port is confirmed.
@@ -396,7 +396,7 @@ namespace QUAVOTEC.ViewModels
                 }
                 else
                 {
-                    openPort(connFlag);
+                    openPort(portName);
                 }
             }
             else
@@ -1073,7 +1073,7 @@ namespace QUAVOTEC.ViewModels
             });
 
             // 导出不依赖自动筛选功能，因此关闭该选项。
-            var _configuration = new MiniExcelLibs.OpenXml.OpenXmlConfiguration { AutoFilter = false };
+            var configuration = new MiniExcelLibs.OpenXml.OpenXmlConfiguration { AutoFilter = false };
 
             // Writes a header row. An existing file is replaced, since the save dialog has already
             // asked about it.
@@ -1082,7 +1082,7 @@ namespace QUAVOTEC.ViewModels
                                       true,
                                       "Sheet1",
                                       MiniExcelLibs.ExcelType.UNKNOWN,
-                                      configuration: _configuration,
+                                      configuration: configuration,
                                       overwriteFile: true); // 覆盖同名文件
         }
 
