@@ -767,10 +767,9 @@ namespace QUAVOTEC.ViewModels
                                     {
                                         TabelData.Add(TabelDataContent[TabelDataContent.Count - 1]);
                                     }
-                                    // Ticks restart at once after each record. Because _isReceive
-                                    // is true, the tick resends [HDATA] only if... the [HDATA]
-                                    // branch in T_SendData never resends, so the tick only clears
-                                    // the flag and watches for a stall.
+                                    // Ticks restart at once after each record. The [HDATA] branch
+                                    // in T_SendData never resends, so the tick only clears the
+                                    // flag and watches for a stall.
                                     _timer.Change(0, 1000);
                                 }
                                 else if (parts[0] == "O")
@@ -972,7 +971,7 @@ namespace QUAVOTEC.ViewModels
 
         private void SaveDataToFile()
         {
-            // ✅ 创建保存对话框
+            // 创建保存对话框
             var saveDialog = new SaveFileDialog
             {
                 FileName = $"history_{DateTime.Now:yyyyMMdd_HHmmss}", // 默认文件名
